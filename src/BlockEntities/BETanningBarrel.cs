@@ -248,7 +248,7 @@ public class BETanningBarrel : BlockEntityLiquidContainer
             var probeIngredient = new ItemSlot(inventory) { Itemstack = solids[entry.SlotIndex].Itemstack.Clone() };
             var probeOutput = new ItemSlot(inventory) { Itemstack = liquid.Itemstack.Clone() };
             probeOutput.Itemstack.StackSize = budget;
-            if (!entry.Recipe.Matches(byPlayer, new[] { probeIngredient, probeOutput }, ref probeMainCount) || probeMainCount != entry.OutputCount)
+            if (!entry.Recipe.Matches(byPlayer, new[] { probeIngredient, probeOutput }, out probeMainCount) || probeMainCount != entry.OutputCount)
                 return false;
         }
         if (!TryExchangeVisual(true)) return false;
