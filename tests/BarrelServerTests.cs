@@ -15,11 +15,8 @@ public class BarrelServerTests
         Assert.True(game.Barrel().Inventory[16].Empty);
         Assert.Equal(500, game.Player.ActiveHotbarSlot.StackSize);
 
-        game.Pour("limewaterportion", 2);
+        game.SealBatch();
         Assert.Equal("limewaterportion x200", game.Barrel().Inventory[16].Code());
-
-        game.Put(0, "hide-raw", 1);
-        game.Seal();
         BlockTanningBarrel block = (BlockTanningBarrel)game.Server.World.GetBlock(TestGame.Pos);
         Assert.Equal(0, block.TryPutLiquid(TestGame.Pos, game.Stack("game:limewaterportion", 200), 2));
     }
@@ -97,9 +94,7 @@ public class BarrelServerTests
     {
         GameHost game = TestGame.WithBarrel();
         game.AdvanceHours(100);
-        game.Pour("limewaterportion", 2);
-        game.Put(0, "hide-raw", 1);
-        game.Seal();
+        game.SealBatch();
 
         game.Reload(TestGame.Pos);
 
@@ -141,9 +136,7 @@ public class BarrelServerTests
         Assert.Equal(1, game.Player.ActiveHotbarSlot.StackSize);
 
         game.Claims.Owners.Clear();
-        game.Pour("limewaterportion", 2);
-        game.Put(0, "hide-raw", 1);
-        game.Seal();
+        game.SealBatch();
         game.ClientBarrel().Inventory[1].Itemstack = game.Stack("game:hide-raw");
         game.Put(1, "hide-raw", 1);
         Assert.True(game.Barrel().Inventory[1].Empty);

@@ -97,9 +97,7 @@ public class BlockTests
         Assert.Equal(0, creative.Server.World.GetBlock(TestGame.Pos).BlockId);
 
         GameHost sealedGame = TestGame.WithBarrel();
-        sealedGame.Pour("limewaterportion", 2);
-        sealedGame.Put(0, "hide-raw", 1);
-        sealedGame.Seal();
+        sealedGame.SealBatch();
         sealedGame.Break(TestGame.Pos);
         Assert.Empty(sealedGame.Server.World.SpawnedItems);
         Assert.Equal("hide-raw x1", sealedGame.Barrel().Inventory[0].Code());

@@ -32,9 +32,7 @@ public class ClientTests
         Assert.Null(game.Dialog());
 
         game.Player.EntityControls.ShiftKey = false;
-        game.Pour("limewaterportion", 2);
-        game.Put(0, "hide-raw", 1);
-        game.Seal();
+        game.SealBatch();
         game.Give(game.Stack("game:limewaterportion", 200));
         Assert.True(game.RightClick(TestGame.Pos));
         Assert.Null(game.Dialog());

@@ -62,6 +62,14 @@ public static class TestGame
 
     public static void Seal(this GameHost game) => game.Client.Network.SendBlockEntityPacket(Pos, TanningBarrelPacketIds.SealRequest);
 
+    /// <summary>Pours 2 litres of limewater, puts one raw hide in slot 0 and seals.</summary>
+    public static void SealBatch(this GameHost game)
+    {
+        game.Pour("limewaterportion", 2);
+        game.Put(0, "hide-raw", 1);
+        game.Seal();
+    }
+
     public static GuiDialog Dialog(this GameHost game) => game.Client.Gui.OpenedDialogs.SingleOrDefault();
 
     public static string Text(this GuiDialog dialog, string key) => dialog.SingleComposer.GetDynamicText(key).Text;
