@@ -27,7 +27,8 @@ dialog.SingleComposer.GetSlotGrid("solidSlots").SlotClick(0);
 Console.WriteLine("> put 2 raw hides in through the dialog; its contents text:\n" + dialog.SingleComposer.GetDynamicText("contentsText").Text);
 
 dialog.SingleComposer.Elements.Values.OfType<GuiElementTextButton>().Single().Click();
-Console.WriteLine($"> press seal: dialog open {dialog.IsOpened()}, block {game.Client.World.GetBlock(pos).Code}");
+bool accepted = ((tanningbarrel.BlockEntities.BETanningBarrel)game.Server.World.GetBlockEntity(pos)).Sealed;
+Console.WriteLine($"> press seal: {(accepted ? "accepted" : "rejected")}, dialog open {dialog.IsOpened()}, block {game.Client.World.GetBlock(pos).Code}");
 
 game.AdvanceHours(12);
 Console.WriteLine("> after 12 hours, info text:\n" + game.Info(pos));
