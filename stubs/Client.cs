@@ -164,8 +164,6 @@ namespace Vintagestory.API.Client
     /// <summary>Keeps its elements by key.</summary>
     public class GuiComposer(ICoreClientAPI capi, string dialogName, ElementBounds bounds)
     {
-        public readonly string DialogName = dialogName;
-        public readonly ElementBounds Bounds = bounds;
         public readonly Dictionary<string, GuiElement> Elements = new();
         public bool Composed, Disposed;
 

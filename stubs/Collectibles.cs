@@ -102,7 +102,6 @@ namespace Vintagestory.API.Common
 
     public class CompositeShape
     {
-        public AssetLocation Base;
         public float rotateX, rotateY, rotateZ;
     }
 

@@ -11,11 +11,11 @@ namespace Vintagestory.API.Common
 {
     public enum EnumAppSide { Server, Client }
     public enum EnumItemClass { Block, Item }
-    public enum EnumMergePriority { AutoMerge, DirectMerge }
+    public enum EnumMergePriority { AutoMerge }
     public enum EnumHandling { PassThrough, PreventDefault, PreventSubsequent }
     public enum EnumGameMode { Survival, Creative }
-    public enum EnumTransitionType { Perish, Dry, Cure }
-    [Flags] public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2 }
+    public enum EnumTransitionType { Perish }
+    [Flags] public enum EnumBlockAccessFlags { BuildOrBreak = 1, Use = 2 }
     public delegate bool ActionConsumable();
     public delegate bool ActionConsumable<T>(T t);
 
@@ -43,7 +43,6 @@ namespace Vintagestory.API.Common
 
     public interface IAsset
     {
-        AssetLocation Location { get; }
         byte[] Data { get; set; }
         bool IsPatched { get; set; }
         string ToText();
@@ -53,7 +52,6 @@ namespace Vintagestory.API.Common
     {
         private byte[] data;
         public string FilePath;
-        public AssetLocation Location { get; init; }
         public byte[] Data { get => data ??= File.ReadAllBytes(FilePath); set => data = value; }
         public bool IsPatched { get; set; }
         public string ToText() => Encoding.UTF8.GetString(Data);
@@ -77,7 +75,7 @@ namespace Vintagestory.API.Common
                     {
                         var loc = new AssetLocation(System.IO.Path.GetFileName(domainDir),
                             System.IO.Path.GetRelativePath(domainDir, file).Replace('\\', '/'));
-                        assets[loc] = new Asset { Location = loc, FilePath = file };
+                        assets[loc] = new Asset { FilePath = file };
                     }
         }
         public IAsset TryGet(AssetLocation location, bool loadAsset = true) => assets.GetValueOrDefault(location);

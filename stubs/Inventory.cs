@@ -48,7 +48,6 @@ namespace Vintagestory.API.Common
     {
         public ICoreAPI Api;
         public string InventoryID;
-        public readonly HashSet<string> OpenedByPlayerUIDs = new();
         public event Action<int> SlotModified;
         public InventoryNetworkUtil InvNetworkUtil { get; }
         protected InventoryBase(string className, string instanceId)
@@ -76,17 +75,9 @@ namespace Vintagestory.API.Common
                 if (!this[i].Empty) { this[i].Itemstack = null; DidModifyItemSlot(this[i]); }
         }
 
-        public object Open(IPlayer player)
-        {
-            OpenedByPlayerUIDs.Add(player.PlayerUID);
-            return new InventoryPacket("open", InventoryID);
-        }
-
-        public object Close(IPlayer player)
-        {
-            OpenedByPlayerUIDs.Remove(player.PlayerUID);
-            return new InventoryPacket("close", InventoryID);
-        }
+        /// <summary>The packet that asks the server to open this inventory for the player.</summary>
+        public object Open(IPlayer player) => new InventoryPacket("open", InventoryID);
+        public object Close(IPlayer player) => new InventoryPacket("close", InventoryID);
 
         public void ToTreeAttributes(ITreeAttribute tree)
         {
@@ -180,14 +171,9 @@ namespace GameStandIn
 
         public void OpenInventory(InventoryBase inventory)
         {
-            if (OpenedInventories.Contains(inventory)) return;
-            OpenedInventories.Add(inventory);
-            inventory.Open(this);
+            if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory);
         }
 
-        public void CloseInventory(InventoryBase inventory)
-        {
-            if (OpenedInventories.Remove(inventory)) inventory.Close(this);
-        }
+        public void CloseInventory(InventoryBase inventory) => OpenedInventories.Remove(inventory);
     }
 }
