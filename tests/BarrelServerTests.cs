@@ -27,8 +27,9 @@ public class BarrelServerTests
         GameHost game = TestGame.WithBarrel();
         game.Put(0, "flint", 1);
         game.Put(1, "leather-plain", 1);
+        game.Put(2, "bark", 1);
         game.Put(16, "hide-raw", 1);
-        Assert.Equal([null, "leather-plain x1", null], new[] { 0, 1, 16 }.Select(i => game.Barrel().Inventory[i].Code()));
+        Assert.Equal([null, "leather-plain x1", "bark x1", null], new[] { 0, 1, 2, 16 }.Select(i => game.Barrel().Inventory[i].Code()));
 
         game.Pour("waterportion", 200);
 

@@ -64,7 +64,7 @@ public class BlockTests
             _ => "tanningbarrel-material-oak-tinbronze"
         };
         game.Give(game.Stack("tanningbarrel:" + held, 1, EnumItemClass.Block));
-        if (failure == "claimed") game.Claims.Owners[TestGame.Pos.AddCopy(BlockFacing.WEST)] = "someone else";
+        if (failure == "claimed") game.Claims.Owners[TestGame.Pos] = "someone else";
 
         Assert.Equal(failureCode, game.Place(failure == "no selection" ? null : TestGame.Pos));
         Assert.Equal(0, game.Server.World.GetBlock(TestGame.Pos).BlockId);

@@ -417,7 +417,7 @@ public class BETanningBarrel : BlockEntityLiquidContainer
             if (!recipe.Enabled || !TanningRecipeClassifier.IsTanningRecipe(recipe.Code)) continue;
             if (recipe.Ingredients is not null)
                 foreach (var ingredient in recipe.Ingredients)
-                    if (ingredient.Litres < 0 && ingredient.SatisfiesAsIngredient(stack) && stack.Collectible.MatchesForCrafting(stack, recipe, ingredient))
+                    if (ingredient.Litres < 0 && ingredient.SatisfiesAsIngredient(stack, false) && stack.Collectible.MatchesForCrafting(stack, recipe, ingredient))
                         return true;
             var output = recipe.Output?.ResolvedItemStack;
             if (output is not null && BlockLiquidContainerBase.GetContainableProps(output) is null && output.Collectible.Code.Equals(stack?.Collectible.Code))

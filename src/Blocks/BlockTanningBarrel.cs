@@ -240,8 +240,7 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
             return false;
         }
 
-        // Only the first suggested horizontal facing is used, and it picks both the world block
-        // and the position whose claim is checked.
+        // Only the first suggested horizontal facing is used, and it picks the world block.
         BlockFacing orientation = SuggestedHVOrientation(byPlayer, blockSel)[0];
 
         string wood = Variant["wood"];
@@ -265,9 +264,9 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
             return false;
         }
 
-        // The claim is checked on the block next to the selected one in the chosen facing. The
+        // The claim is checked on the selected position, where the block is placed. The
         // placement itself is then handed to the world block with the original selection.
-        BlockPos target = blockSel.Position.AddCopy(orientation);
+        BlockPos target = blockSel.Position;
 
         if (!world.Claims.TryAccess(byPlayer, target, EnumBlockAccessFlags.BuildOrBreak))
         {
