@@ -132,8 +132,8 @@ namespace tanningbarrel
 
             // The list is in insertion order, not sorted. For example, declared ["oak","birch"]
             // followed by registry ["birch","pine"] gives ["oak","birch","pine"].
-            List<string> sortedWoods = discovery.candidates;
-            if (sortedWoods.Count == 0)
+            List<string> woods = discovery.candidates;
+            if (woods.Count == 0)
             {
                 api.Logger.Error("TanningBarrel: No eligible wood types found. " +
                     "Startup material registration aborted; original block definitions and " +
@@ -141,10 +141,10 @@ namespace tanningbarrel
                 return;
             }
 
-            // Despite its name, this list holds each definition's wood variant-group object, in
-            // the same order as baseDefs. Editing those objects later therefore edits the parsed
+            // This list holds each definition's wood variant-group object, in the same order as
+            // baseDefs. Editing those objects later therefore edits the parsed
             // definitions in place.
-            List<JObject> patchedDefinitions = new();
+            List<JObject> woodGroups = new();
             foreach (JObject definition in baseDefs)
             {
                 JObject woodGroup = null;
@@ -166,7 +166,7 @@ namespace tanningbarrel
                         (string)definition["code"]);
                     return;
                 }
-                patchedDefinitions.Add(woodGroup);
+                woodGroups.Add(woodGroup);
             }
             // Each definition's code must exactly match the file it was loaded from; this check
             // runs before that definition's states are replaced.
@@ -186,14 +186,14 @@ namespace tanningbarrel
                 // A new array is built for each definition so that no token is shared between two
                 // parents.
                 JArray woodStates = new();
-                foreach (string wood in sortedWoods)
+                foreach (string wood in woods)
                 {
                     woodStates.Add(wood);
                 }
 
                 // Only the wood states are replaced; every other variantgroup is
                 // left exactly as authored
-                patchedDefinitions[index]["states"] = woodStates;
+                woodGroups[index]["states"] = woodStates;
             }
 
             // ---- Crafting recipe: let the wood ingredient of every material-barrel
@@ -225,7 +225,7 @@ namespace tanningbarrel
                 return;
             }
             JArray woodCodes = new();
-            foreach (string wood in sortedWoods) woodCodes.Add(wood);
+            foreach (string wood in woods) woodCodes.Add(wood);
 
             int recipeCount = 0;
             foreach (JToken token in originalRecipes)
@@ -298,7 +298,7 @@ namespace tanningbarrel
 
             api.Logger.Notification(
                 "TanningBarrel: Prepared {0} wood types across all three material definitions and {1} crafting recipe(s)",
-                sortedWoods.Count,
+                woods.Count,
                 recipeCount);
         }
 

@@ -111,7 +111,7 @@ public class BETanningBarrel : BlockEntityLiquidContainer
         var solids = GetSolidSlots();
         var liquid = inventory[TanningBarrelConstants.LiquidSlotIndex];
         // Only recipes with SealHours 0 are applied here; timed recipes wait for TrySeal.
-        if (!TanningSolutionRecipeFinder.TryFind(Api, Api.GetBarrelRecipes(), solids, liquid, out var recipe, out var lia, null)
+        if (!TanningSolutionRecipeFinder.TryFind(Api, Api.GetBarrelRecipes(), solids, liquid, out var recipe, out _, null)
             || recipe is null || recipe.SealHours != 0 || string.IsNullOrEmpty(recipe.Code)) return;
         applyingRecipe = true;
         try
@@ -125,13 +125,13 @@ public class BETanningBarrel : BlockEntityLiquidContainer
     public override void OnReceivedClientPacket(IPlayer player, int packetid, byte[] data)
     {
         base.OnReceivedClientPacket(player, packetid, data);
-        if (Api?.Side != EnumAppSide.Server || player is not IServerPlayer splr) return;
+        if (Api?.Side != EnumAppSide.Server || player is not IServerPlayer serverPlayer) return;
         // IDs below 1000 are standard inventory packets; while sealed or without use permission
         // they are rolled back so the client's view snaps back to the server state.
         if (packetid < TanningBarrelPacketIds.InventoryPacketBoundary)
         {
             if (Sealed || !CanPlayerUseBarrel(player))
-                Inventory.InvNetworkUtil.SendInventoryRollback(splr, packetid, data);
+                Inventory.InvNetworkUtil.SendInventoryRollback(serverPlayer, packetid, data);
             else
             {
                 Inventory.InvNetworkUtil.HandleClientPacket(player, packetid, data);
@@ -151,8 +151,8 @@ public class BETanningBarrel : BlockEntityLiquidContainer
         if (packetid == TanningBarrelPacketIds.SealRequest)
         {
             if (TrySeal(player))
-            { player.InventoryManager?.CloseInventory(Inventory); ((ICoreServerAPI)Api).Network.SendBlockEntityPacket(splr, Pos, TanningBarrelPacketIds.SealAccepted); }
-            else ((ICoreServerAPI)Api).Network.SendBlockEntityPacket(splr, Pos, TanningBarrelPacketIds.SealRejected);
+            { player.InventoryManager?.CloseInventory(Inventory); ((ICoreServerAPI)Api).Network.SendBlockEntityPacket(serverPlayer, Pos, TanningBarrelPacketIds.SealAccepted); }
+            else ((ICoreServerAPI)Api).Network.SendBlockEntityPacket(serverPlayer, Pos, TanningBarrelPacketIds.SealRejected);
         }
     }
 
@@ -212,14 +212,14 @@ public class BETanningBarrel : BlockEntityLiquidContainer
         if (Api?.Side != EnumAppSide.Server || Sealed || byPlayer is null || !CanPlayerUseBarrel(byPlayer)) return false;
         var solids = GetSolidSlots();
         var liquid = inventory[TanningBarrelConstants.LiquidSlotIndex];
-        if (TanningSolutionRecipeFinder.TryFind(Api, Api.GetBarrelRecipes(), solids, liquid, out var recipe, out var lia, byPlayer)
+        if (TanningSolutionRecipeFinder.TryFind(Api, Api.GetBarrelRecipes(), solids, liquid, out var recipe, out var outputUnits, byPlayer)
             && recipe is not null && recipe.SealHours > 0 && TanningRecipeClassifier.IsTimedSolutionRecipe(recipe.Code))
         {
             var outputStack = recipe.Output?.ResolvedItemStack;
             var props = outputStack is null ? null : BlockLiquidContainerBase.GetContainableProps(outputStack);
-            // Rejects the seal when the output's liquid-container props are unusable or when lia
-            // divided by the output's items per litre exceeds the 150-litre capacity.
-            if (props is null || props.ItemsPerLitre <= 0 || lia / props.ItemsPerLitre > TanningBarrelConstants.LiquidCapacityLitres)
+            // Rejects the seal when the output's liquid-container props are unusable or when the
+            // output units divided by the output's items per litre exceeds the 150-litre capacity.
+            if (props is null || props.ItemsPerLitre <= 0 || outputUnits / props.ItemsPerLitre > TanningBarrelConstants.LiquidCapacityLitres)
                 return false;
             if (!TryExchangeVisual(true)) return false;
             ProcessingRecipeCode = recipe.Code;

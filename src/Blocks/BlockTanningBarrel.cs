@@ -39,20 +39,20 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
     /// </summary>
     private static AssetLocation ResolveTexture(ICoreAPI api, string relativePath)
     {
-        string base1Path = "textures/" + relativePath + ".png";
+        string texturePath = "textures/" + relativePath + ".png";
 
-        if (api.Assets.TryGet(new AssetLocation("game", base1Path), false) != null)
+        if (api.Assets.TryGet(new AssetLocation("game", texturePath), false) != null)
         {
             return new AssetLocation("game", relativePath);
         }
 
         AssetLocation moddedAsset = null;
 
-        foreach (AssetLocation location in api.Assets.GetLocations(base1Path, null))
+        foreach (AssetLocation location in api.Assets.GetLocations(texturePath, null))
         {
             // GetLocations matches by path prefix, so any longer path that only starts with the
             // probed one is skipped.
-            if (location.Path != base1Path)
+            if (location.Path != texturePath)
             {
                 continue;
             }
@@ -118,13 +118,13 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
                 // Aged woods use their own folders, and every other wood follows the plain
                 // pattern. For example, "oak" gives "block/wood/planks/oak1" and "veryaged" gives
                 // "block/wood/planks/aged/veryaged1".
-                string plankDirectory =
+                string plankPath =
                     wood == "aged" ? "block/wood/planks/aged/aged1" :
                     wood == "veryaged" ? "block/wood/planks/aged/veryaged1" :
                     wood == "agedebony" ? "block/wood/planks/aged/ebony1" :
                     $"block/wood/planks/{wood}1";
 
-                AssetLocation texturePlank = ResolveTexture(api, plankDirectory);
+                AssetLocation texturePlank = ResolveTexture(api, plankPath);
                 AssetLocation textureEndGrain = ResolveTexture(api, EndGrainDirectory + wood);
 
                 // These flags are taken before the fallbacks are applied, so the log can tell a
@@ -302,15 +302,15 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
             return true; // Prevent bucket/jug liquid transfers into the barrel while tanning
         }
 
-        bool emptyHandLiquidHandling = base.OnBlockInteractStart(world, byPlayer, blockSel);
+        bool liquidHandled = base.OnBlockInteractStart(world, byPlayer, blockSel);
 
-        if (!emptyHandLiquidHandling && !byPlayer.WorldData.EntityControls.ShiftKey && barrel != null)
+        if (!liquidHandled && !byPlayer.WorldData.EntityControls.ShiftKey && barrel != null)
         {
             barrel.OnPlayerRightClick(byPlayer);
             return true;
         }
 
-        return emptyHandLiquidHandling;
+        return liquidHandled;
     }
 
     /// <summary>

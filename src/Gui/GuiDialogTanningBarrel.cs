@@ -156,10 +156,10 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
 
         // Slot indices the grid shows; only the first rows*4 inventory slots appear, so slot 16
         // never enters the grid.
-        int[] slotsX = new int[rows * SlotsPerRow];
-        for (int i = 0; i < slotsX.Length; i++)
+        int[] slotIndices = new int[rows * SlotsPerRow];
+        for (int i = 0; i < slotIndices.Length; i++)
         {
-            slotsX[i] = i;
+            slotIndices[i] = i;
         }
 
         ElementBounds slotBounds = ElementStdBounds.SlotGrid(EnumDialogArea.None, 20, 55, SlotsPerRow, rows);
@@ -168,14 +168,14 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
 
         // The seal button and status sit 20 units below the slot grid, whose height follows the
         // row count.
-        double sliderY = slotBounds.fixedY + slotBounds.fixedHeight + 20;
+        double sealRowY = slotBounds.fixedY + slotBounds.fixedHeight + 20;
         // The background fits to its children, so this bounds, placed 65 below the button row,
         // stretches the dialog past it.
-        ElementBounds sliderBounds = ElementBounds.Fixed(EnumDialogArea.None, 30, sliderY + 65, 280, 40);
+        ElementBounds spacerBounds = ElementBounds.Fixed(EnumDialogArea.None, 30, sealRowY + 65, 280, 40);
         ElementBounds backgroundBounds = ElementBounds
             .Fill.WithFixedPadding(GuiStyle.ElementToDialogPadding)
             .WithSizing(ElementSizing.FitToChildren)
-            .WithChildren(sliderBounds);
+            .WithChildren(spacerBounds);
 
         // Aligned to the side held in screenPos and offset inward from that screen edge.
         ElementBounds dialogBounds = ElementStdBounds
@@ -195,17 +195,17 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             .AddInset(liquidBarBounds.ForkBoundingParent(2, 2, 2, 2))
             .AddDynamicCustomDraw(liquidBarBounds, DrawLiquidMeter, "liquidBar")
             .AddDynamicText(GetContentsText(), CairoFont.WhiteDetailText(), contentsBounds, "contentsText")
-            .AddItemSlotGrid(Inventory, SendInventoryPacket, SlotsPerRow, slotsX, slotBounds, "solidSlots")
+            .AddItemSlotGrid(Inventory, SendInventoryPacket, SlotsPerRow, slotIndices, slotBounds, "solidSlots")
             .AddDynamicText(
                 sealStatus,
                 CairoFont.WhiteDetailText(),
-                ElementBounds.Fixed(120, sliderY, 235, 35),
+                ElementBounds.Fixed(120, sealRowY, 235, 35),
                 "sealStatus"
             )
             .AddSmallButton(
                 Lang.Get("tanningbarrel:seal"),
                 OnSealClick,
-                ElementBounds.Fixed(20, sliderY, 90, 28),
+                ElementBounds.Fixed(20, sealRowY, 90, 28),
                 EnumButtonStyle.Normal
             )
             .EndChildElements()
@@ -435,13 +435,13 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             Dictionary<string, int> outputs = new();
             foreach (tanningbarrel.Processing.TanningBatchEntry entry in batch.Entries)
             {
-                ItemStack accumulatedOutput = entry.Recipe.Output?.ResolvedItemStack;
-                if (accumulatedOutput is null)
+                ItemStack entryOutput = entry.Recipe.Output?.ResolvedItemStack;
+                if (entryOutput is null)
                 {
                     continue;
                 }
 
-                string name = accumulatedOutput.GetName();
+                string name = entryOutput.GetName();
                 outputs.TryGetValue(name, out int current);
                 outputs[name] = current + entry.OutputCount;
             }

@@ -75,7 +75,7 @@ namespace tanningbarrel.Processing
             // An empty liquid slot or an empty list of solid slots never produces a plan.
             if (liquidSlot.Empty || solidSlots.Count == 0) return false;
 
-            List<BarrelRecipe> enabled = recipes.ToList();
+            List<BarrelRecipe> recipeList = recipes.ToList();
             List<TanningBatchEntry> entries = [];
             string sealedRecipeCode = null;
             double sealHours = 0;
@@ -88,7 +88,7 @@ namespace tanningbarrel.Processing
                 if (slot.Empty) continue;
 
                 bool matched = false;
-                foreach (BarrelRecipe recipe in enabled)
+                foreach (BarrelRecipe recipe in recipeList)
                 {
                     // TryCalculate scales the recipe's single liquid ingredient by this slot's
                     // hide count. Its output count is discarded here, because the entry's output
