@@ -215,9 +215,9 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
     /// <summary>
     /// Slot 16 holds the liquid. The info text lists slots 0 to 15 as item contents.
     /// </summary>
-    public override int GetContainerSlotId(BlockPos pos) => 16;
+    public override int GetContainerSlotId(BlockPos pos) => TanningBarrelConstants.LiquidSlotIndex;
 
-    public override int GetContainerSlotId(ItemStack containerStack) => 16;
+    public override int GetContainerSlotId(ItemStack containerStack) => TanningBarrelConstants.LiquidSlotIndex;
 
     /// <summary>
     /// Held material variants never place themselves. They place the matching world block for the
@@ -537,7 +537,7 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
         }
 
         // Slots 0 to 15 are the item slots, which come before the liquid slot.
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < TanningBarrelConstants.SolidSlotCount; i++)
         {
             ItemSlot slot = barrel.Inventory[i];
 

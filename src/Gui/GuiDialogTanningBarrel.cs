@@ -56,7 +56,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
     private void DrawLiquidMeter(Context ctx, ImageSurface surface, ElementBounds bounds)
     {
         // Slot 16 holds the liquid, and slots 0–15 are solids.
-        ItemSlot liquidSlot = Inventory[16];
+        ItemSlot liquidSlot = Inventory[TanningBarrelConstants.LiquidSlotIndex];
         if (liquidSlot.Empty)
         {
             return;
@@ -74,7 +74,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
         // Litres divided by 150, clamped to 0..1; the float cast keeps the division fractional.
         // For example, 300 items at 100 per litre is 3 litres, giving a ratio of 0.02.
         double fillRatio = Math.Clamp(
-            (float)liquidStack.StackSize / props.ItemsPerLitre / 150d,
+            (float)liquidStack.StackSize / props.ItemsPerLitre / (double)TanningBarrelConstants.LiquidCapacityLitres,
             0,
             1
         );
@@ -119,7 +119,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
     {
         int visibleRows = 1;
 
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < TanningBarrelConstants.SolidSlotCount; i++)
         {
             if (!Inventory[i].Empty)
             {
@@ -242,7 +242,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
         SingleComposer
             ?.GetDynamicText("sealStatus")
             ?.SetNewText(sealStatus, false, true, false);
-        capi.Network.SendBlockEntityPacket(BlockEntityPosition, 1337);
+        capi.Network.SendBlockEntityPacket(BlockEntityPosition, TanningBarrelPacketIds.SealRequest);
         return true;
     }
 
@@ -311,11 +311,11 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
 
         sb.AppendLine(Lang.Get("tanningbarrel:contents"));
 
-        ItemSlot liquidSlot = Inventory[16];
+        ItemSlot liquidSlot = Inventory[TanningBarrelConstants.LiquidSlotIndex];
         if (liquidSlot.Empty)
         {
             // An empty liquid slot still shows the 150 capacity.
-            sb.AppendLine(Lang.Get("tanningbarrel:contents-liquid-empty", 150));
+            sb.AppendLine(Lang.Get("tanningbarrel:contents-liquid-empty", TanningBarrelConstants.LiquidCapacityLitres));
         }
         else
         {
@@ -328,18 +328,18 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
                     + Lang.Get(
                         "tanningbarrel:contents-liquid-capacity",
                         litres.ToString("0.##"),
-                        150,
+                        TanningBarrelConstants.LiquidCapacityLitres,
                         liquidStack.GetName()
                     )
             );
         }
 
         // Holds all 16 slots, empty ones included, for the recipe finder and the batch planner.
-        ItemSlot[] solidSlots = new ItemSlot[16];
+        ItemSlot[] solidSlots = new ItemSlot[TanningBarrelConstants.SolidSlotCount];
         bool hasSolids = false;
         Dictionary<string, int> quantitiesByName = new();
 
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < TanningBarrelConstants.SolidSlotCount; i++)
         {
             solidSlots[i] = Inventory[i];
             if (Inventory[i].Empty)
