@@ -113,8 +113,7 @@ namespace tanningbarrel
                             JToken codeToken = variantObject.GetValue(
                                 "code", StringComparison.OrdinalIgnoreCase);
                             if (codeToken?.Type != JTokenType.String) continue;
-                            string code = (string)codeToken;
-                            AddWood(code, ref discovery);
+                            AddWood((string)codeToken, ref discovery);
                         }
                     }
                 }

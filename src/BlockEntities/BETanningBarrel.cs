@@ -322,8 +322,7 @@ public class BETanningBarrel : BlockEntityLiquidContainer
         mesh.CustomInts.Count = mesh.FlagsCount;
         mesh.CustomFloats = new CustomMeshDataPartFloat(mesh.FlagsCount * 2) { Count = mesh.FlagsCount * 2 };
         // The surface rises across 13/16 of a block; at level 0.5 it is lifted 13/32 block.
-        var y = level * (13f / 16f);
-        mesh.Translate(0, y, 0);
+        mesh.Translate(0, level * (13f / 16f), 0);
         return mesh;
     }
 

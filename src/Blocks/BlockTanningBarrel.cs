@@ -266,9 +266,7 @@ public class BlockTanningBarrel : BlockLiquidContainerBase, ICustomHandbookPageC
 
         // The claim is checked on the selected position, where the block is placed. The
         // placement itself is then handed to the world block with the original selection.
-        BlockPos target = blockSel.Position;
-
-        if (!world.Claims.TryAccess(byPlayer, target, EnumBlockAccessFlags.BuildOrBreak))
+        if (!world.Claims.TryAccess(byPlayer, blockSel.Position, EnumBlockAccessFlags.BuildOrBreak))
         {
             failureCode = "claimed";
             return false;

@@ -17,6 +17,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
+using tanningbarrel.Processing;
 
 namespace tanningbarrel.Gui;
 
@@ -71,10 +72,10 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             return;
         }
 
-        // Litres divided by 150, clamped to 0..1; the float cast keeps the division fractional.
+        // Litres divided by 150, clamped to 0..1; the float ItemsPerLitre keeps it fractional.
         // For example, 300 items at 100 per litre is 3 litres, giving a ratio of 0.02.
         double fillRatio = Math.Clamp(
-            (float)liquidStack.StackSize / props.ItemsPerLitre / (double)TanningBarrelConstants.LiquidCapacityLitres,
+            liquidStack.StackSize / props.ItemsPerLitre / (double)TanningBarrelConstants.LiquidCapacityLitres,
             0,
             1
         );
@@ -187,7 +188,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
 
         // The composer key includes the block position, so dialogs for different barrels get
         // distinct keys.
-        var composer =
+        SingleComposer =
             capi.Gui.CreateCompo("tanningbarrel" + BlockEntityPosition, dialogBounds)
             .AddShadedDialogBG(backgroundBounds)
             .AddDialogTitleBar(DialogTitle, OnTitleBarClose)
@@ -210,8 +211,6 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             )
             .EndChildElements()
             .Compose();
-
-        SingleComposer = composer;
     }
 
     /// <summary>
@@ -220,9 +219,9 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
     private void SendInventoryPacket(object packet)
     {
         capi.Network.SendBlockEntityPacket(
-            (int)BlockEntityPosition.X,
-            (int)BlockEntityPosition.Y,
-            (int)BlockEntityPosition.Z,
+            BlockEntityPosition.X,
+            BlockEntityPosition.Y,
+            BlockEntityPosition.Z,
             packet
         );
     }
@@ -322,7 +321,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             ItemStack liquidStack = liquidSlot.Itemstack;
             WaterTightContainableProps props = BlockLiquidContainerBase.GetContainableProps(liquidStack);
             // Litres are zero when the stack has no containable props.
-            double litres = props is null ? 0 : (float)liquidStack.StackSize / props.ItemsPerLitre;
+            double litres = props is null ? 0 : liquidStack.StackSize / props.ItemsPerLitre;
             sb.AppendLine(
                 "  "
                     + Lang.Get(
@@ -370,7 +369,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
         List<BarrelRecipe> recipes = capi.GetBarrelRecipes();
 
         if (
-            tanningbarrel.Processing.TanningSolutionRecipeFinder.TryFind(
+            TanningSolutionRecipeFinder.TryFind(
                 capi,
                 recipes,
                 solidSlots,
@@ -421,11 +420,11 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
         }
 
         if (
-            tanningbarrel.Processing.TanningBatchPlanner.TryBuildBatch(
+            TanningBatchPlanner.TryBuildBatch(
                 recipes,
                 solidSlots,
                 liquidSlot,
-                out tanningbarrel.Processing.TanningBatchPlan batch
+                out TanningBatchPlan batch
             )
             && batch is not null
         )
@@ -433,7 +432,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
             // Batch outputs are summed by display name, and entries without a resolved output
             // stack are skipped.
             Dictionary<string, int> outputs = new();
-            foreach (tanningbarrel.Processing.TanningBatchEntry entry in batch.Entries)
+            foreach (TanningBatchEntry entry in batch.Entries)
             {
                 ItemStack entryOutput = entry.Recipe.Output?.ResolvedItemStack;
                 if (entryOutput is null)
@@ -482,8 +481,7 @@ public class GuiDialogTanningBarrel : GuiDialogBlockEntity
     {
         // The slot grid is told the dialog closed before base closing, and then the screen
         // position claimed on open is released.
-        var solidGrid = SingleComposer?.GetSlotGrid("solidSlots");
-        solidGrid?.OnGuiClosed(capi);
+        SingleComposer?.GetSlotGrid("solidSlots")?.OnGuiClosed(capi);
 
         base.OnGuiClosed();
         FreePos("smallblockgui", screenPos);

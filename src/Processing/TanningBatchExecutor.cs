@@ -34,8 +34,7 @@ namespace tanningbarrel.Processing
             foreach (TanningBatchEntry entry in plan.Entries)
             {
                 ItemSlot solidSlot = solidSlots[entry.SlotIndex];
-                ItemStack recipeOutput = (entry.Recipe.Output as JsonItemStack)
-                    ?.ResolvedItemStack;
+                ItemStack recipeOutput = entry.Recipe.Output?.ResolvedItemStack;
                 // This rechecks that each slot still holds exactly the counts the plan was built
                 // from; if they differ, the whole batch is refused rather than resized.
                 if (solidSlot.Empty || solidSlot.StackSize != entry.InputCount ||

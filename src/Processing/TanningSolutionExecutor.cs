@@ -39,7 +39,7 @@ namespace tanningbarrel.Processing
                 matchingRecipe.SealHours != requiredSealHours ||
                 outputUnits <= 0)
                 return false;
-            ItemStack output = (matchingRecipe.Output as JsonItemStack)?.ResolvedItemStack;
+            ItemStack output = matchingRecipe.Output?.ResolvedItemStack;
             if (output == null) return false;
 
             WaterTightContainableProps containableProps =

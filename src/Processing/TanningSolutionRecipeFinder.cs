@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using Vintagestory.API.Common;
-using tanningbarrel;
 using Vintagestory.GameContent;
 
 namespace tanningbarrel.Processing
@@ -69,7 +68,7 @@ namespace tanningbarrel.Processing
                     !TanningRecipeClassifier.IsSolutionRecipe(recipe.Code))
                     continue;
 
-                ItemStack output = (recipe.Output as JsonItemStack)?.ResolvedItemStack;
+                ItemStack output = recipe.Output?.ResolvedItemStack;
                 if (output == null) continue;
                 WaterTightContainableProps containableProps =
                     BlockLiquidContainerBase.GetContainableProps(output);
