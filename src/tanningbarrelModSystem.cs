@@ -250,10 +250,10 @@ namespace tanningbarrel
                 // Each matched recipe must have an ingredient under key B named wood. One matched
                 // recipe without it aborts the patch, even if other recipes have already been
                 // edited in memory.
-                JObject barrelIngredient = (recipe["ingredients"] as JObject)?["B"] as JObject;
-                if (barrelIngredient == null ||
-                    barrelIngredient["name"]?.Type != JTokenType.String ||
-                    (string)barrelIngredient["name"] != "wood")
+                JObject woodIngredient = (recipe["ingredients"] as JObject)?["B"] as JObject;
+                if (woodIngredient == null ||
+                    woodIngredient["name"]?.Type != JTokenType.String ||
+                    (string)woodIngredient["name"] != "wood")
                 {
                     api.Logger.Error(
                         "TanningBarrel: Expected named wood ingredient missing in {0}",
@@ -263,7 +263,7 @@ namespace tanningbarrel
 
                 // Each recipe gets its own deep copy of the wood list, so the recipes never share
                 // a JArray instance.
-                barrelIngredient["allowedVariants"] = woodCodes.DeepClone();
+                woodIngredient["allowedVariants"] = woodCodes.DeepClone();
                 recipeCount++;
             }
 
